@@ -21,4 +21,39 @@ namespace SoldaRa
             mCaption = caption;
         }
     }
+
+    class FailParsingFileException : SoldaRaException
+    {
+        public FailParsingFileException(string detail, string description) : base(detail, description)
+        {
+        }
+    }
+
+    class XmlValidationException : SoldaRaException
+    {
+        public XmlValidationException(string detail, string description) : base(detail, description)
+        {
+        }
+    }
+
+    class VersionOfFileException : SoldaRaException
+    {
+        public VersionOfFileException(string detail, string description) : base(detail, description)
+        {
+        }
+    }
+
+    class GetDataException : SoldaRaException
+    {
+        public GetDataException(string detail, string description) : base(detail, description)
+        {
+        }
+    }
+
+    class LimitOccurenceException : SoldaRaException
+    {
+        public LimitOccurenceException(string detail, string description) : base(detail, description)
+        {
+        }
+    }
 }
