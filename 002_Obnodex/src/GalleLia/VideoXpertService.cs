@@ -503,6 +503,7 @@ namespace GalleLia
                     }
 
                     SendEvent(pEvent, m_bookmarkAutoCreation);
+                    OnEvent(pEvent.Name);
                 }
             }
         }
@@ -696,7 +697,7 @@ namespace GalleLia
 
         public string GetExternalId(MvTEvent aEvent)
         {
-            if (aEvent.Parameters != null)
+            if (aEvent.Attributes != null)
             {
                 foreach (var entry in aEvent.Attributes)
                 {
