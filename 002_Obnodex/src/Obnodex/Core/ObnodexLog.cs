@@ -144,7 +144,7 @@ namespace Obnodex.Core
                     }
                     m_threadUnlockEvent.WaitOne();
                 }
-            } while (!m_mustStop);
+            } while (true);
             LogForDebug("End of run thread");
         }
         private static List<string> GetLogFiles()
