@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -237,6 +238,26 @@ namespace Tests
             var service = new VideoXpertService();
             Assert.Equal("cam", service.GetExternalId(MvTEvent.createFromXML("<event src=\"cam\"><name>n</name><time>t</time></event>")));
             Assert.Equal("", service.GetExternalId(MvTEvent.createFromXML("<event><name>n</name><time>t</time><parameters><a>1</a></parameters></event>")));
+        }
+
+        static void RunGalleLia(string aArgument)
+        {
+            var process = Process.Start(new ProcessStartInfo("mono", "GalleLia.exe " + aArgument) { UseShellExecute = false });
+            Assert.True(process.WaitForExit(30000));
+            Assert.Equal(0, process.ExitCode);
+        }
+
+        [Fact]
+        public void InstallThenUninstallWritesAndRemovesTheServiceKey()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(C_SERVICE_KEY, false);
+            RunGalleLia("-install");
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(C_SERVICE_KEY))
+            {
+                Assert.Equal(Path.GetFullPath("GalleLia.exe"), key.GetValue("ImagePath"));
+            }
+            RunGalleLia("-uninstall");
+            Assert.Null(Registry.LocalMachine.OpenSubKey(C_SERVICE_KEY));
         }
 
         [Fact]

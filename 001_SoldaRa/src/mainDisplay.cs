@@ -172,6 +172,7 @@ namespace SoldaRa
             menu.MenuItems.Add("Start service", new EventHandler(startServiceToolStripMenuItem_Click));
             menu.MenuItems.Add("Stop service", new EventHandler(stopServiceToolStripMenuItem_Click));
             menu.MenuItems.Add("Show Status", new EventHandler(showStatusToolStripMenuItem_Click));
+            menu.MenuItems.Add(new MenuItem("Send Event") { Name = "EventList" });
             MenuItem separator1 = new MenuItem("-");
             separator1.Index = 1;
             menu.MenuItems.Add(separator1);
@@ -180,6 +181,7 @@ namespace SoldaRa
             separator.Index = 1;
             menu.MenuItems.Add(separator);
             menu.MenuItems.Add("Show Logs", new EventHandler(showLogsToolStripMenuItem_Click));
+            menu.MenuItems.Add("View Help", new EventHandler(viewHelpToolStripMenuItem_Click));
             menu.MenuItems.Add("About", new EventHandler(aboutToolStripMenuItem_Click));
             menu.MenuItems.Add("Exit", new EventHandler(closeWithoutSaveToolStripMenuItem_Click));
 
