@@ -18,6 +18,7 @@ namespace Tests
                 Thread.Sleep(20);
             }
             Assert.True(box.IsTimeExpired);
+            Assert.Equal(500, ((ProgressBar)box.Controls["mProgressBar"]).Value);
             Assert.False(box.Visible);
             box.Dispose();
         }
