@@ -4,7 +4,9 @@
 # LogsPath and HelpPath go on the service's key, the service's configuration pair and the help
 # guides into their folders under CommonApplicationData (where Program.cs writes
 # ServiceControl.log), and the service's name under HKLM\Software\Obnodex\SoldaRa, where SoldaRa
-# lists the services it configures. Run it as root (Mono's HKLM is /etc/mono/registry).
+# lists the services it configures. It also writes what Windows holds of the installed .NET Framework
+# 4.8 under HKLM\SOFTWARE\Microsoft\NET Framework Setup\NDP, which GalleLia lists at its start and
+# Mono's registry lacks. Run it as root (Mono's HKLM is /etc/mono/registry).
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 common=$(csharp -e 'print(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData))')
@@ -22,6 +24,11 @@ key.SetValue("ConfigPath", dir + "Config/");
 key.SetValue("LogsPath", dir + "Logs/");
 key.SetValue("HelpPath", dir + "Help/");
 key.Close();
+var ndp = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full");
+ndp.SetValue("Version", "4.8.04084");
+ndp.SetValue("Release", 528040);
+ndp.SetValue("Install", 1);
+ndp.Close();
 Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"Software\Obnodex\SoldaRa").SetValue("OBNODEX VideoXpert Service", "");
 '
 echo "Set up OBNODEX VideoXpert Service in $SERVICE_DIR"

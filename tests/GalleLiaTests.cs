@@ -66,12 +66,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// An HTTP server on 127.0.0.1 that hands each request to aHandler on its own thread.
+        /// An HTTP server on aHost (127.0.0.1 by default) that hands each request to aHandler on its
+        /// own thread.
         /// </summary>
-        static HttpListener Serve(int aPort, Action<HttpListenerContext> aHandler)
+        static HttpListener Serve(int aPort, Action<HttpListenerContext> aHandler, string aHost = "127.0.0.1")
         {
             var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + aPort + "/");
+            listener.Prefixes.Add("http://" + aHost + ":" + aPort + "/");
             listener.Start();
             new Thread(() =>
             {
@@ -97,6 +98,18 @@ namespace Tests
             aContext.Response.Close();
         }
 
+        /// <summary>
+        /// Answers with a multipart stream of boundary "frontier" that starts with aParts and stays open.
+        /// </summary>
+        static void Stream(HttpListenerContext aContext, string aParts)
+        {
+            aContext.Response.ContentType = "multipart/x-mixed-replace; boundary=frontier";
+            aContext.Response.SendChunked = true;
+            byte[] bytes = Encoding.UTF8.GetBytes(aParts);
+            aContext.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            aContext.Response.OutputStream.Flush();
+        }
+
         static string Take(BlockingCollection<string> aItems)
         {
             string item;
@@ -120,15 +133,8 @@ namespace Tests
         public void StreamDeliversPartsAndReconnects()
         {
             int port = FreePort();
-            Action<HttpListenerContext> stream = context =>
-            {
-                context.Response.ContentType = "multipart/x-mixed-replace; boundary=frontier";
-                context.Response.SendChunked = true;
-                byte[] bytes = Encoding.UTF8.GetBytes("--frontier\r\nContent-Type: text/plain\r\nContent-Length: 3\r\n\r\none\r\n"
-                    + "--frontier\r\nContent-Type: application/xml\r\n\r\n<event/>\r\n--frontier\r\n");
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.OutputStream.Flush();
-            };
+            Action<HttpListenerContext> stream = context => Stream(context, "--frontier\r\nContent-Type: text/plain\r\nContent-Length: 3\r\n\r\none\r\n"
+                + "--frontier\r\nContent-Type: application/xml\r\n\r\n<event/>\r\n--frontier\r\n");
             HttpListener listener = Serve(port, stream);
             var parts = new BlockingCollection<string>();
             var states = new BlockingCollection<string>();
@@ -177,18 +183,14 @@ namespace Tests
         }
 
         [Fact]
-        public void ServerEventGoesToTheVmsAndFiresItsAction()
+        public void ServerEventGoesToTheVms()
         {
-            int port = FreePort();
-            var gets = new BlockingCollection<string>();
-            HttpListener listener = Serve(port, context => { gets.Add(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath); Reply(context, ""); });
-
             var service = new VideoXpertService();
-            Assert.True(LoadConfiguration(service, xml => WithAction(xml, "Intrusion", "http://127.0.0.1:" + port + "/alarm").Replace("false", "true")));
+            Assert.True(LoadConfiguration(service, xml => xml.Replace("false", "true")));
             var vms = new VxSdkNet.VXSystem("127.0.0.1", 443, true, "");
             var device = new VxSdkNet.Device { Id = "cam1" };
             device.DataSources.Add(new VxSdkNet.DataSource { Id = "ds1" });
-            vms.AddDevice(device);
+            ((List<VxSdkNet.Device>)Field(vms, "m_devices")).Add(device);
             SetField(service, "m_vxsystem", vms);
             SetField(service, "m_logOnNeeded", false);
             ((ObnodexMultipartMetadataAcquisition)Field(service, "m_multipart")).Init();
@@ -205,8 +207,6 @@ namespace Tests
             Assert.Equal("cam1", injected.SourceDeviceId);
             Assert.Equal("external/obnodex/Intrusion", vms.GetSituations(null).Single().Name);
             Assert.Equal("ds1", ((List<VxSdkNet.NewBookmark>)Field(vms, "m_bookmarks")).Single().DataSourceId);
-            Assert.Equal("GET /alarm", Take(gets));
-            listener.Stop();
         }
 
         [Fact]
@@ -261,15 +261,58 @@ namespace Tests
         }
 
         [Fact]
-        public void LogWritesToLogsPath()
+        public void RunStartsFromTheRegistryAndFiresTheActionOfAStreamedEvent()
+        {
+            using (RegistryKey ndp = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full"))
+            {
+                ndp.SetValue("Version", "4.8.04084");
+                ndp.SetValue("Release", 528040);
+                ndp.SetValue("Install", 1);
+            }
+            string dir = NewFolder();
+            File.WriteAllText(dir + "configuration.xml", WithAction(File.ReadAllText("configuration.xml"), "Intrusion", "http://127.0.0.5/alarm")
+                .Replace("<server host=\"127.0.0.1\"", "<server host=\"127.0.0.5\""));
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(C_SERVICE_KEY))
+            {
+                key.SetValue("ConfigPath", dir);
+                key.SetValue("LogsPath", dir);
+            }
+            var gets = new BlockingCollection<string>();
+            HttpListener listener = Serve(80, context =>
+            {
+                if (context.Request.Url.AbsolutePath != "/cgi-bin/streaming.cgi")
+                {
+                    gets.Add(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath);
+                    Reply(context, "");
+                    return;
+                }
+                Stream(context, "--frontier\r\nContent-Type: application/xml\r\n\r\n<event src=\"cam1\"><name>Intrusion</name><time>t</time></event>\r\n--frontier\r\n");
+            }, "127.0.0.5");
+
+            Process process = Process.Start(new ProcessStartInfo("mono", "GalleLia.exe -run") { UseShellExecute = false });
+            try
+            {
+                Assert.Equal("GET /alarm", Take(gets));
+            }
+            finally
+            {
+                process.Kill();
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void LogGoesOnInTheNewestFileOfLogsPath()
         {
             string dir = NewFolder();
+            File.WriteAllText(dir + "VideoXpertService-20240101T120000000000Z.log", "older\n");
+            File.WriteAllText(dir + "VideoXpertService-20240102T120000000000Z.log", "newest\n");
             Registry.LocalMachine.CreateSubKey(C_SERVICE_KEY).SetValue("LogsPath", dir);
             ObnodexLog.Start();
             ObnodexLog.Log("Test", "written");
             ObnodexLog.Stop();
-            string file = Directory.GetFiles(dir, "VideoXpertService-*.log").Single();
-            Assert.EndsWith("Test written", File.ReadAllText(file).Trim());
+            Assert.Equal(2, Directory.GetFiles(dir).Length);
+            Assert.EndsWith("Test written", File.ReadAllText(dir + "VideoXpertService-20240102T120000000000Z.log").Trim());
         }
     }
 }

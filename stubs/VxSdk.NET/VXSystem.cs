@@ -118,14 +118,6 @@ namespace VxSdkNet
             return Results.Value.SYSTEM_LICENSE_EXPIRED;
         }
 
-        /// <summary>
-        /// Lets a test give the system a device; the real SDK reads them from the server.
-        /// </summary>
-        public void AddDevice(Device device)
-        {
-            m_devices.Add(device);
-        }
-
         public List<Device> GetDevices(Dictionary<Filters.Value, string> filters)
         {
             return new List<Device>(m_devices);

@@ -153,7 +153,7 @@ namespace Obnodex.Core
             List<string> files = new List<string>(Directory.EnumerateFiles(m_logDir));
             foreach (string file in files)
             {
-                string basename = file.Substring(file.LastIndexOf("\\")+1);
+                string basename = Path.GetFileName(file);
                 // Only names with the exact length of "VideoXpertService-" plus a 22-character UTC
                 // stamp plus a 4-character extension pass, e.g.
                 // VideoXpertService-20240101T120000000000Z.log.
