@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -122,12 +123,31 @@ namespace Tests
             string pair = ShippedPair(xml => xml);
             string name = InstallService(pair, aRunning);
             mainDisplay display = Open(name);
+            Assert.True(Find<TextBox>(display, "VideoXpertServer:pwd:TextBox").UseSystemPasswordChar);
+            Assert.False(Find<TextBox>(display, "VideoXpertServer:login:TextBox").UseSystemPasswordChar);
             Find<TextBox>(display, "VideoXpertServer:login:TextBox").Text = "operator";
             Assert.Equal(aCaptions, Answering(() => Click(Find<Button>(display, "buttonSave"))));
             Close(display);
 
             Assert.Contains("<login>operator</login>", File.ReadAllText(pair + ".xml"));
             Assert.Equal(aRunning ? 4 : 1, ServiceValue(name, "Status"));
+        }
+
+        [Fact]
+        public void SoldaRaEndsWhenItsServiceIsUninstalled()
+        {
+            string name = InstallService(ShippedPair(xml => xml), true);
+            var process = Process.Start(new ProcessStartInfo("mono", "SoldaRa.exe \"" + name + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.StartsWith("Service choose", process.StandardOutput.ReadLine());
+            // Past the window's start, which reads the service.
+            System.Threading.Thread.Sleep(3000);
+            Registry.LocalMachine.DeleteSubKeyTree(@"SYSTEM\CurrentControlSet\Services\" + name);
+            bool ended = process.WaitForExit(10000);
+            if (!ended)
+            {
+                process.Kill();
+            }
+            Assert.True(ended);
         }
 
         [Fact]

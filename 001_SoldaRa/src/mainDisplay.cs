@@ -463,15 +463,15 @@ namespace SoldaRa
                         // Make password fields appear as such
                         try
                         {
-                            // Reads a non-public DataColumn property and its non-public "name"
-                            // field through reflection. If either is missing, the null result
+                            // Reads a non-public DataColumn property and its non-public Name
+                            // property through reflection. If either is missing, the null result
                             // throws inside the try, and the field stays a plain text box.
                             PropertyInfo aPropertyInfo = column.GetType().GetProperty("SimpleType",
                                   BindingFlags.Instance | BindingFlags.NonPublic);
                             object simpleTypeDefinitionObj = aPropertyInfo.GetValue(column, null);
-                            FieldInfo fieldInfo = simpleTypeDefinitionObj.GetType().GetField("name",
+                            PropertyInfo nameInfo = simpleTypeDefinitionObj.GetType().GetProperty("Name",
                                 BindingFlags.Instance | BindingFlags.NonPublic);
-                            string simpleTypeDefinition = (string)fieldInfo.GetValue(simpleTypeDefinitionObj);
+                            string simpleTypeDefinition = (string)nameInfo.GetValue(simpleTypeDefinitionObj, null);
                             if ("passwordType" == simpleTypeDefinition)
                             {
                                 textbox.UseSystemPasswordChar = true;
@@ -931,7 +931,8 @@ namespace SoldaRa
         private void closeInterface()
         {
             m_Timer.Stop();
-            Application.Exit();
+            notifyIcon1.Visible = false;
+            Application.ExitThread();
         }
         private void hideInterface()
         {
