@@ -50,6 +50,7 @@ namespace Tests
             Assert.Equal(-1, datas.setData("many", "item", "count", 0));
             Assert.Equal(0, datas.setData("7", "item", "count", 0));
             Assert.Equal(7, datas.Data.Tables["item"].Rows[0]["count"]);
+            Assert.Equal(2, datas.setData("third", "item", "label", -1));
         }
 
         [Fact]
@@ -58,10 +59,23 @@ namespace Tests
             var datas = new ConfigDatas(Pair("items.xml"));
             Assert.Equal(2, datas.createRow("item"));
             Assert.Throws<LimitOccurenceException>(() => datas.createRow("item"));
+            datas.IdSelected("item", 2);
             datas.deleteRow("item", 2);
+            Assert.Equal("second", datas.getData("item", "label"));
             datas.deleteRow("item", 1);
             Assert.Throws<LimitOccurenceException>(() => datas.deleteRow("item", 0));
             Assert.Equal(1, datas.Data.Tables["item"].Rows.Count);
+        }
+
+        [Fact]
+        public void NestedTablesGetTheirOccursAndNewRowsEveryParent()
+        {
+            var datas = new ConfigDatas(Pair("nested.xml", "nested.xsd"));
+            Assert.True(datas.XMLLoaded);
+            Assert.Equal(2, datas.getOccurs("item").maxOccurs);
+            Assert.Equal(-1, datas.getOccurs("tag").maxOccurs);
+            datas.createRow("tag");
+            Assert.Single(datas.getEntries("tag"));
         }
     }
 }

@@ -22,5 +22,19 @@ namespace Tests
             Assert.False(box.Visible);
             box.Dispose();
         }
+
+        [Fact]
+        public void ShowDialogFillsThenCloses()
+        {
+            var box = new ProgressionBox("Wait", 500);
+            var guard = new System.Windows.Forms.Timer { Interval = 5000 };
+            guard.Tick += (s, e) => { guard.Stop(); box.Close(); };
+            guard.Start();
+            box.ShowDialog();
+            Assert.True(guard.Enabled);
+            guard.Dispose();
+            Assert.True(box.IsTimeExpired);
+            box.Dispose();
+        }
     }
 }

@@ -30,6 +30,14 @@ namespace Tests
             return name;
         }
 
+        static void SetServiceValue(string aName, string aValue, object aData)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + aName, true))
+            {
+                key.SetValue(aValue, aData);
+            }
+        }
+
         static object ServiceValue(string aName, string aValue)
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + aName))
@@ -113,6 +121,44 @@ namespace Tests
             Assert.Equal(ServiceState.STOPPED, service.getState());
 
             Assert.Equal(ServiceState.UNINSTALLED, new ServiceInterface("SoldaRaTest missing").getState());
+
+            string name = InstallService(ConfigDatasTests.Pair("items.xml"), false);
+            SetServiceValue(name, "ImagePath", Path.GetFullPath("GalleLia.exe") + " -k netsvcs");
+            SetServiceValue(name, "Status", "unreadable");
+            service = new ServiceInterface(name);
+            Assert.StartsWith("1.0.0", service.ServiceInfos.ExeVersion);
+            Assert.Equal(ServiceState.ERROR, service.getState());
+            Assert.Equal("Getting status failed", service.lastException.caption);
+        }
+
+        [Fact]
+        public void UnreadableStatusIsShownOnce()
+        {
+            string name = InstallService(ConfigDatasTests.Pair("items.xml"), false);
+            SetServiceValue(name, "Status", "unreadable");
+            mainDisplay display = null;
+            List<string> captions = Answering(() =>
+            {
+                display = new mainDisplay(name);
+                for (int i = 0; i < 30; i++)
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(100);
+                }
+            });
+            Assert.Equal(new[] { "Getting status failed" }, captions);
+            Close(display);
+        }
+
+        [Fact]
+        public void SelectBoxTakesATypedName()
+        {
+            var box = new SelectBox("Choose", "Service", new[] { "listed" });
+            box.Controls.Find("mComboBox", true).Single().Text = "typed";
+            Click(box.Controls.Find("mBtOk", true).Single());
+            Assert.Equal(SelectBox.AnswerValues.OK, box.Answer);
+            Assert.Equal("typed", box.TextEntered);
+            box.Dispose();
         }
 
         [Theory]
@@ -178,6 +224,10 @@ namespace Tests
             Assert.True(panel.deployed);
             Assert.Equal(height, panel.SizeCurrent.Height);
             Close(display);
+
+            var alone = new DeployPanel();
+            Click(alone.Controls.OfType<DeployButton>().Single());
+            Assert.False(alone.deployed);
         }
 
         [Fact]

@@ -60,7 +60,7 @@ namespace SoldaRa
             mDeployButton.Click += new EventHandler(mDeployButton_click);
             mDeployButton.Location = new Point(0, 0);
             this.Controls.Add(mDeployButton);
-            mTotalSize = this.Size;
+            mTotalSize = base.Size;
             mInteractive = true;
             mDeployed = mDeployButton.deployed;
             update();
@@ -94,11 +94,12 @@ namespace SoldaRa
             update();
             
             BoolEventArgs b= new BoolEventArgs(mDeployed);
-            this.DeployStateChanged(this, b);
+            this.DeployStateChanged?.Invoke(this, b);
         }
 
         protected override void OnControlAdded(ControlEventArgs e)
         {
+            base.OnControlAdded(e);
             // The button stays at (0,0) in the header, not below it.
             if (e.Control == mDeployButton) { return; }
 

@@ -245,8 +245,6 @@ namespace SoldaRa
             {
                 if (reader.IsStartElement())
                 {
-                    if (!reader.IsEmptyElement)
-                        reader.Read();
                     if (reader.HasAttributes)
                     {
                         string elementName = "";
@@ -261,7 +259,7 @@ namespace SoldaRa
                                 minOccurs = Convert.ToInt32(reader.Value);
                             }
                             if (reader.Name == "maxOccurs") {
-                                maxOccurs = Convert.ToInt32(reader.Value);
+                                maxOccurs = reader.Value == "unbounded" ? -1 : Convert.ToInt32(reader.Value);
                             }
                         }
                         // Elements whose name is not a table are ignored. Attributes that are
@@ -366,7 +364,7 @@ namespace SoldaRa
                     }
                 }
 
-                if (!isValidXml()) {
+                if (!isValidXml(aFile, mFile + ".xsd")) {
                     string err = "Read XML Failed"; string detail = "XML Document not valid according to XSD document";
                     XmlValidationException nex = new XmlValidationException(detail, err);
                     mLastException = nex;
@@ -666,7 +664,7 @@ namespace SoldaRa
                 {
                     row[col] = castValueObj;
                     table.Rows.Add(row);
-                    return aIdEntry+1;
+                    return table.Rows.Count - 1;
                 }
             }
             else
@@ -869,7 +867,7 @@ namespace SoldaRa
                                 }
                             }
                         }
-                        if(!not_stop) { break; }
+                        if(!not_stop) { continue; }
                     }
 
                     // When the schema gives no default, strings get "", booleans false and every
@@ -946,6 +944,11 @@ namespace SoldaRa
             }
 
             tab.Rows.RemoveAt(idRow);
+            // The selection follows its row, and moves to the previous row when its own is deleted.
+            if (mTablesOccurs[tableName].IdSelected >= idRow)
+            {
+                IdSelected(tableName, mTablesOccurs[tableName].IdSelected - 1);
+            }
 
             return -1;
         }

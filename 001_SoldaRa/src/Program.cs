@@ -98,6 +98,7 @@ namespace SoldaRa
             {
                 Console.WriteLine("\t{0}", names[cpt]);
             }
+            key.Close();
 
             return names;
         }

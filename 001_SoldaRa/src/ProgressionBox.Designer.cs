@@ -24,6 +24,10 @@ namespace SoldaRa
             {
                 components.Dispose();
             }
+            if (disposing)
+            {
+                mTimer.Dispose();
+            }
             base.Dispose(disposing);
         }
 

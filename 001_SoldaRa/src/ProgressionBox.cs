@@ -59,7 +59,7 @@ namespace SoldaRa
             }
         }
 
-        protected virtual void OnShown(EventArgs e)
+        protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
 

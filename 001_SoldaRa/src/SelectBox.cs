@@ -66,8 +66,9 @@ namespace SoldaRa
 
         private void leaveForm()
         {
-            // Set on Cancel too, so callers must check Answer first.
-            mTextEntered = mComboBox.Items[mComboBox.SelectedIndex].ToString();
+            // Set on Cancel too, so callers must check Answer first. A typed name that is not in the
+            // list is taken as it is.
+            mTextEntered = mComboBox.Text;
             this.Close();
         }
 

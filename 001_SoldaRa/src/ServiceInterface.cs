@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -91,6 +92,7 @@ namespace SoldaRa
             object value = key.GetValue(@"ImagePath");
             if(value == null)
             {
+                key.Close();
                 ServiceInfos aInfos = new ServiceInfos(aServiceName);
                 return aInfos;
             }
@@ -103,6 +105,15 @@ namespace SoldaRa
             {
                 binPath = Regex.Match(binPath, "\"([^\"]+)\"").Groups[1].Value;
             }
+            else
+            {
+                // An unquoted ImagePath ends with the program, so arguments after ".exe" are
+                // dropped.
+                binPath = Regex.Replace(binPath, @"(?<=\.exe)\s.*$", "", RegexOptions.IgnoreCase);
+            }
+            // \SystemRoot\ and a path inside system32, as built-in services write them, start at
+            // %SystemRoot%.
+            binPath = Regex.Replace(binPath, @"^(\\SystemRoot\\|(?=system32\\))", @"%SystemRoot%\", RegexOptions.IgnoreCase);
             binPath = System.Environment.ExpandEnvironmentVariables(binPath);
             string[] strsPath = binPath.Split('\\');
             aExeFileName = strsPath[strsPath.Count() - 1];
@@ -134,6 +145,7 @@ namespace SoldaRa
                 aLogDir = null;
             else
                 aLogDir = value.ToString();
+            key.Close();
 
             ServiceInfos infos = new ServiceInfos(aServiceName, aExeFileName, aExeDir, aExeVersion,
                                aConfigDir, aConfigFileName, aHelpDir, aLogDir);
@@ -176,9 +188,10 @@ namespace SoldaRa
             {
                 state = ServiceState.ERROR;
                 
-                // A service that is not installed is reported as UNINSTALLED without recording an
-                // exception; any other failure is returned as ERROR and stored in lastException.
-                if(e.InnerException.Message == "The specified service does not exist as an installed service")
+                // A service that is not installed (error 1060) is reported as UNINSTALLED without
+                // recording an exception; any other failure is returned as ERROR and stored in
+                // lastException.
+                if((e.InnerException as Win32Exception)?.NativeErrorCode == 1060)
                     return  ServiceState.UNINSTALLED;
                 
                 string caption = "Getting status failed";

@@ -228,8 +228,14 @@ namespace SoldaRa
                 case ServiceState.ERROR:
                     strState = "ERROR";
                     // The ERROR case shows mService.lastException, so that value must be set
-                    // whenever getState returns ERROR.
-                    MessageBox.Show(mService.lastException.Message, mService.lastException.caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    // whenever getState returns ERROR. It is shown when the state turns to ERROR,
+                    // with the polling held meanwhile so that no other box stacks on it.
+                    if (strState != previousStatusLabel)
+                    {
+                        m_Timer.Stop();
+                        MessageBox.Show(mService.lastException.Message, mService.lastException.caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        m_Timer.Start();
+                    }
 
                     notifyIcon1.ContextMenu.MenuItems[0].Enabled = false;
                     notifyIcon1.ContextMenu.MenuItems[1].Enabled = true;
@@ -1069,8 +1075,10 @@ namespace SoldaRa
             CheckBox c = (CheckBox)sender;
             if (!changeFieldValue(c.Name, c.Checked))
             {
-                // A rejected change leaves the box unchecked.
-                c.Checked = false;
+                // A rejected change puts the box back as it was.
+                mUpdating = true;
+                c.Checked = !c.Checked;
+                mUpdating = false;
             }
         }
 
