@@ -302,7 +302,7 @@ namespace Tests
         }
 
         [Fact]
-        public void LogGoesOnInTheNewestFileOfLogsPath()
+        public void LogGoesOnInTheNewestFileOfLogsPathAndLetsGoOfAnUnusableOne()
         {
             string dir = NewFolder();
             File.WriteAllText(dir + "VideoXpertService-20240101T120000000000Z.log", "older\n");
@@ -313,6 +313,20 @@ namespace Tests
             ObnodexLog.Stop();
             Assert.Equal(2, Directory.GetFiles(dir).Length);
             Assert.EndsWith("Test written", File.ReadAllText(dir + "VideoXpertService-20240102T120000000000Z.log").Trim());
+
+            // A folder that can't be listed, and one where no file can be written: after the failed
+            // line, the logger waits for the next one.
+            foreach (string unusable in new[] { dir + "missing/", "/proc/" })
+            {
+                Registry.LocalMachine.CreateSubKey(C_SERVICE_KEY).SetValue("LogsPath", unusable);
+                ObnodexLog.Start();
+                ObnodexLog.Log("Test", "lost");
+                Thread.Sleep(500);
+                var worker = (Thread)typeof(ObnodexLog).GetField("m_thread", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+                bool waiting = Enumerable.Range(0, 20).All(i => { Thread.Sleep(10); return worker.ThreadState == System.Threading.ThreadState.WaitSleepJoin; });
+                ObnodexLog.Stop();
+                Assert.True(waiting, unusable);
+            }
         }
     }
 }

@@ -208,6 +208,7 @@ namespace GalleLia
                 }
 
                 var value = rkey.GetValue("ConfigPath");
+                rkey.Close();
 
                 if (value == null)
                 {
@@ -329,10 +330,10 @@ namespace GalleLia
 
             try
             {
-                if (m_vxsystem != null)
+                if (m_logonThread != null)
                 {
                     m_mustStop = true;
-                    m_vxsystem.Dispose();
+                    m_vxsystem?.Dispose();
                     m_vxsystem = null;
 
                     foreach (IPAddress server in m_servers)
@@ -369,9 +370,9 @@ namespace GalleLia
         {
             Log("Start of logon thread");
 
-            try
+            do
             {
-                do
+                try
                 {
                     if (m_logOnNeeded)
                     {
@@ -433,14 +434,15 @@ namespace GalleLia
                         }
 
                     }
-                    System.Threading.Thread.Sleep(1000);
-                } while (!m_mustStop);
-            }
+                }
 
-            catch (Exception e)
-            {
-                Log("Got exception in logon thread: " + e.Message + " " + e.StackTrace);
-            }
+                catch (Exception e)
+                {
+                    // A failed logon or device listing is tried again on the next pass.
+                    Log("Got exception in logon thread: " + e.Message + " " + e.StackTrace);
+                }
+                System.Threading.Thread.Sleep(1000);
+            } while (!m_mustStop);
 
             Log("End of logon thread");
         }
@@ -598,7 +600,7 @@ namespace GalleLia
                         {
                             var externalDevice = GetDeviceFromGuid(sExternalId);
 
-                            if (externalDevice != null)
+                            if (externalDevice != null && externalDevice.DataSources.Any())
                             {
                                 BookmarkVideo(externalDevice.DataSources.ElementAt(0).Id.ToString(), aEvent.Name);
                                 Log("Bookmark created " + mvtEvent.SituationType);

@@ -20,8 +20,7 @@ namespace Obnodex.Core
         private static List<string> m_entries = new List<string>();
         private static int m_entries_capacity = 200;
         /// <summary>
-        /// The thread object is created once, so Start after Stop would call Thread.Start on a
-        /// finished thread, which throws.
+        /// A new thread is created at each Start, since a finished thread cannot start again.
         /// </summary>
         private static Thread m_thread = new Thread(Run);
         private static AutoResetEvent m_threadUnlockEvent;
@@ -43,6 +42,8 @@ namespace Obnodex.Core
                         m_entries.Clear();
                     }
                     m_running = true;
+                    // The log file is chosen again in the folder that the registry now names.
+                    m_currentLogFile = null;
                     // Runs after m_running is set so the Log calls it makes on registry failure
                     // are queued rather than dropped.
                     LoadLogConfiguration();
@@ -50,6 +51,7 @@ namespace Obnodex.Core
                     // Created before the thread starts because Log and Run both use it as soon as
                     // m_running is true.
                     m_threadUnlockEvent = new AutoResetEvent(false);
+                    m_thread = new Thread(Run);
                     m_thread.Start();
                 }
             }
@@ -202,9 +204,14 @@ namespace Obnodex.Core
                     }
                     catch (Exception ex)
                     {
-                        // Errors here are queued through the public Log, so they are written on a
-                        // later pass of the worker.
-                        Log("Log", "Unable to choose a log filename: " + ex.Message);
+                        // The first error of the log itself is queued through the public Log, to
+                        // be written on a later pass of the worker; later ones are not, so that an
+                        // unusable folder does not feed the queue forever.
+                        if (!bShow)
+                        {
+                            bShow = true;
+                            Log("Log", "Unable to choose a log filename: " + ex.Message);
+                        }
                     }
                     if (m_currentLogFile == null)
                     {
@@ -297,8 +304,8 @@ namespace Obnodex.Core
                     if (!bShow)
                     {
                         bShow = true;
+                        Log("Log", "Could not write to log file " + m_currentLogFile + ": " + ex.Message);
                     }
-                    Log("Log", "Could not write to log file " + m_currentLogFile + ": " + ex.Message);
                     // After a failed write, a new timestamped name is chosen so the next entry
                     // tries a different file.
                     m_currentLogFile = m_logDir + "VideoXpertService-" + DateTime.Now.ToUniversalTime().ToString("yyyyMMddTHHmmssffffffZ") + ".log";

@@ -75,7 +75,7 @@ namespace Obnodex.Core
         {
             using (RegistryKey ndpKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\"))
             {
-                int releaseKey = Convert.ToInt32(ndpKey.GetValue("Release"));
+                int releaseKey = Convert.ToInt32(ndpKey?.GetValue("Release"));
                 Log("Version: " + CheckFor45DotVersion(releaseKey));
             }
         }
