@@ -111,9 +111,8 @@ namespace SoldaRa
                 // dropped.
                 binPath = Regex.Replace(binPath, @"(?<=\.exe)\s.*$", "", RegexOptions.IgnoreCase);
             }
-            // \SystemRoot\ and a path inside system32, as built-in services write them, start at
-            // %SystemRoot%.
-            binPath = Regex.Replace(binPath, @"^(\\SystemRoot\\|(?=system32\\))", @"%SystemRoot%\", RegexOptions.IgnoreCase);
+            // A \SystemRoot\ prefix, as built-in services write it, is %SystemRoot%.
+            binPath = Regex.Replace(binPath, @"^\\SystemRoot\\", @"%SystemRoot%\", RegexOptions.IgnoreCase);
             binPath = System.Environment.ExpandEnvironmentVariables(binPath);
             string[] strsPath = binPath.Split('\\');
             aExeFileName = strsPath[strsPath.Count() - 1];
