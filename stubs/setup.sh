@@ -13,8 +13,8 @@ common=$(csharp -e 'print(Environment.GetFolderPath(Environment.SpecialFolder.Co
 export SERVICE_DIR="$common/Obnodex/VideoXpert Service/"
 
 mkdir -p "${SERVICE_DIR}Config" "${SERVICE_DIR}Logs" "${SERVICE_DIR}Help"
-cp "$top/002_Obnodex/src/GalleLia/configuration.xsd" "$top/002_Obnodex/src/GalleLia/configuration.xml" "${SERVICE_DIR}Config/"
-cp "$top"/001_SoldaRa/src/Help/*.pdf "${SERVICE_DIR}Help/"
+cp "$top/Obnodex/src/GalleLia/configuration.xsd" "$top/Obnodex/src/GalleLia/configuration.xml" "${SERVICE_DIR}Config/"
+cp "$top"/SoldaRa/src/Help/*.pdf "${SERVICE_DIR}Help/"
 
 csharp -e '
 string dir = Environment.GetEnvironmentVariable("SERVICE_DIR");
