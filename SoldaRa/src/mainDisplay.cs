@@ -321,7 +321,7 @@ namespace SoldaRa
         {
             MainPanel.Controls.Clear();
 
-            int height = 300;
+            int height = C_HEIGHT_WINDOW_MIN;
             int additionnalWidth = 40;  // Corresponds to scrollbars etc...
             int maxWidth = 0;
 
@@ -414,8 +414,8 @@ namespace SoldaRa
             }
 
 
-            Size sizeLabel = new Size(C_WIDTH_TABLE_LABEL, 20);
-            Size sizeField = new Size(C_WIDTH_TABLE_FIELD, 20);
+            Size sizeLabel = new Size(C_WIDTH_TABLE_LABEL, C_HEIGTH_DEFAULT);
+            Size sizeField = new Size(C_WIDTH_TABLE_FIELD, C_HEIGTH_DEFAULT);
 
             /**
              * ajout des champs de la table courante
@@ -537,7 +537,7 @@ namespace SoldaRa
 
             MainPanel.Width = C_WIDTH_WINDOW;
 
-            int height = 300;
+            int height = C_HEIGHT_WINDOW_MIN;
             int additionnalWidth = 40;  // Corresponds to scrollbars etc...
             int maxWidth = 0;
 
@@ -787,7 +787,7 @@ namespace SoldaRa
             }
 
                 //Panel contant champs
-                Size sizeField = new Size(200, 20);
+                Size sizeField = new Size(C_WIDTH_TABLE_FIELD, C_HEIGTH_DEFAULT);
                 top += sizeField.Height;
 
                 //Traitement des tables enfants
