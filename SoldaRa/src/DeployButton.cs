@@ -59,9 +59,9 @@ namespace SoldaRa
             string tipText;
 
             if (mDeployed)
-            { this.Image = (Image)mPictureDeployed; tipText = mTextDeployed; }
+            { this.Image = mPictureDeployed; tipText = mTextDeployed; }
             else
-            { this.Image = (Image)mPictureReduced; tipText = mTextReduced; }
+            { this.Image = mPictureReduced; tipText = mTextReduced; }
 
             // A single ToolTip is reused, so each call replaces the previous text.
             mToolTip.SetToolTip(this, tipText);

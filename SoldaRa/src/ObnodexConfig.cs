@@ -253,7 +253,7 @@ namespace SoldaRa
                         while (reader.MoveToNextAttribute())
                         {
                             if (reader.Name == "name") {
-                                elementName = Convert.ToString(reader.Value);                                
+                                elementName = reader.Value;
                             }
                             if (reader.Name == "minOccurs") {
                                 minOccurs = Convert.ToInt32(reader.Value);
@@ -307,7 +307,6 @@ namespace SoldaRa
             {
                 if (reader.IsStartElement() && reader.IsEmptyElement)
                 {
-                    elementName = reader.Name;
                     elementName = reader.LocalName;
 
                     if (elementName == "notation" && reader.HasAttributes)
@@ -318,11 +317,11 @@ namespace SoldaRa
                         {
                             if (reader.Name == "name")
                             {
-                                name = Convert.ToString(reader.Value);
+                                name = reader.Value;
                             }
                             if (reader.Name == "public")
                             {
-                                message = Convert.ToString(reader.Value);
+                                message = reader.Value;
                             }
                         }
                         if (name != null && message != null)
@@ -366,8 +365,7 @@ namespace SoldaRa
 
                 if (!isValidXml(aFile, mFile + ".xsd")) {
                     string err = "Read XML Failed"; string detail = "XML Document not valid according to XSD document";
-                    XmlValidationException nex = new XmlValidationException(detail, err);
-                    mLastException = nex;
+                    mLastException = new XmlValidationException(detail, err);
                     throw mLastException;                    
                 }
 
@@ -809,9 +807,7 @@ namespace SoldaRa
             }
 
             // If no parent has a selection, the filter is empty and Select returns every row.
-            DataRow[] dataRowFiltered = table.Select(filterStr);
-
-            return dataRowFiltered;
+            return table.Select(filterStr);
             #endregion
         }
     

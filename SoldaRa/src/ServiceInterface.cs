@@ -76,8 +76,7 @@ namespace SoldaRa
             key = key.OpenSubKey(@"SYSTEM\CurrentControlSet\services\" + aServiceName);
             if(key == null)
             {
-                ServiceInfos aInfos = new ServiceInfos(aServiceName);
-                return aInfos;
+                return new ServiceInfos(aServiceName);
             }
             
             string aExeFileName;
@@ -93,8 +92,7 @@ namespace SoldaRa
             if(value == null)
             {
                 key.Close();
-                ServiceInfos aInfos = new ServiceInfos(aServiceName);
-                return aInfos;
+                return new ServiceInfos(aServiceName);
             }
 
             string binPath = value.ToString();

@@ -135,10 +135,7 @@ namespace GalleLia
             {
                 Log(evt + " -> " + rule.Uri);
 
-                DateTime now = DateTime.Now;
-                DateTime startTime = now.ToUniversalTime();
-
-                PendingRequest pr = new PendingRequest { Event = evt, Uri = rule.Uri, TransactionStartTime = startTime.ToUniversalTime() };
+                PendingRequest pr = new PendingRequest { Event = evt, Uri = rule.Uri, TransactionStartTime = DateTime.Now.ToUniversalTime() };
 
                 lock (m_pendingRequests)
                 {

@@ -88,9 +88,9 @@ namespace MediaSdkSample
             else
             {
                 // Configure the resolver to use the latest version SDK, which is the last item
-                var versionPathPair = versionPathMappings.Last<KeyValuePair<Version, string>>();
+                var versionPathPair = versionPathMappings.Last();
                 CurrentVersion = versionPathPair.Key;
-                SdkLocation = versionPathMappings.Last<KeyValuePair<Version, string>>().Value;
+                SdkLocation = versionPathPair.Value;
                 Log("Using SDK " + CurrentVersion.ToString());
 
             }
