@@ -63,10 +63,10 @@ namespace DeleteFolder
                 deleteDir(subDir);
             }
             {
-                var fiels = aDir.GetFiles();
-                foreach (var fiel in fiels)
+                var files = aDir.GetFiles();
+                foreach (var file in files)
                 {
-                    fiel.Delete();
+                    file.Delete();
                 }
 
                 // Non-recursive delete throws if anything remains, so subfolders and files must go

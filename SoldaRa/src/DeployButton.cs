@@ -27,14 +27,14 @@ namespace SoldaRa
         public bool deployed { get { return mDeployed; } set { mDeployed = value; update();} }
 
         public DeployButton(string textDeployed = "Deployed", string textReduced = "Closed"
-            , Bitmap pictureDepoyed = null, Bitmap pictureReduced = null)
+            , Bitmap pictureDeployed = null, Bitmap pictureReduced = null)
         {
 
             // A null picture falls back to the built-in arrow resources.
-            if ( pictureDepoyed == null)
+            if ( pictureDeployed == null)
             { mPictureDeployed = Resource1.arrowBottom1; }
             else
-            { mPictureDeployed = pictureDepoyed; }
+            { mPictureDeployed = pictureDeployed; }
             if ( pictureReduced == null)
             { mPictureReduced = Resource1.arrowRight1; }
             else

@@ -261,11 +261,11 @@ namespace GalleLia
 
                 XmlNodeList httpActionsList = xmlConfigFile.SelectNodes("//VideoXpertServiceConfig/Events/HttpActions");
 
-                foreach (XmlNode httpActionsnNode in httpActionsList)
+                foreach (XmlNode httpActionNode in httpActionsList)
                 {
                     Uri httpActionUri = null;
 
-                    configNode = httpActionsnNode.SelectSingleNode("@event");
+                    configNode = httpActionNode.SelectSingleNode("@event");
                     if (configNode == null || configNode.Value == null || configNode.Value == "")
                     {
                         Log("Could not load event name");
@@ -274,7 +274,7 @@ namespace GalleLia
 
                     String eventName = configNode.Value;
 
-                    configNode = httpActionsnNode.SelectSingleNode("@httpaction");
+                    configNode = httpActionNode.SelectSingleNode("@httpaction");
                     if (configNode == null || configNode.Value == null)
                     {
                         Log("Could not load uri");
