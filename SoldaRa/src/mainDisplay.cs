@@ -280,8 +280,6 @@ namespace SoldaRa
                 MenuItem eventList = notifyIcon1.ContextMenu.MenuItems["EventList"];
                 eventList.MenuItems.Clear();
 
-                int nbEvent = 0;
-                
                 //Si table Monitoring existe
                 if (mConfigDatas.Data.Tables["Monitoring"] != null)
                 {
@@ -310,7 +308,6 @@ namespace SoldaRa
                                 }
                             };
                             eventList.MenuItems.Add(eventItem);
-                            nbEvent++;
                         }
                     }
                 }
@@ -555,7 +552,6 @@ namespace SoldaRa
                 // part is the table, so every control in MainPanel needs at least one ':' and
                 // table names must not contain ':'.
                 string[] nameparts = control.Name.Split(':');
-                string controlType = nameparts[nameparts.Count()-1];
                 string tableName = nameparts[nameparts.Count() - 2];
 
                 //Si la table est dans le joli XML, sinon c'est soit une table hidden, soit le botuon de save
@@ -796,7 +792,6 @@ namespace SoldaRa
                     if (panelChild is DeployPanel)
                     {
                         string[] nameparts = panelChild.Name.Split(':');
-                        string controlType = nameparts[nameparts.Count() - 1];
                         string tableName = nameparts[nameparts.Count() - 2];
 
                         //Si la table est dans le joli XML, sinon c'est soit une table hidden, soit le botuon de save
@@ -974,7 +969,7 @@ namespace SoldaRa
                     message = "The file has been save successfully.";
                 }
 
-                DialogResult result = MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 // Event names come from the configuration, so the event menu is rebuilt after
                 // writing.
                 updateEventList();
@@ -1020,7 +1015,6 @@ namespace SoldaRa
             string[] nameparts = nameField.Split(':');
             string tableName = nameparts[0];
             string columnName = nameparts[1];
-            string type = nameparts[2];
 
             Console.WriteLine("Modify of Table <" + tableName + ">, Entry <" + mConfigDatas.IdSelected(tableName) + ">, Column <" + columnName + ">, Value <" + newValue.ToString() + ">");
 
@@ -1050,7 +1044,6 @@ namespace SoldaRa
             string[] nameparts = t.Name.Split(':');
             string tableName = nameparts[0];
             string columnName = nameparts[1];
-            string type = nameparts[2];
 
             if (!changeFieldValue(t.Name, t.Text))
             {
@@ -1089,7 +1082,6 @@ namespace SoldaRa
 
             string[] nameparts = c.Name.Split(':');
             string tableName = nameparts[0];
-            string type = nameparts[1];
 
             setTableVisibility(tableName, c.Checked);
         }
@@ -1102,7 +1094,6 @@ namespace SoldaRa
 
             string[] nameparts = c.Name.Split(':');
             string tableName = nameparts[0];
-            string type = nameparts[1];
 
             if ((string)c.SelectedItem == C_NEW_ENTRY_LABEL)
             {
@@ -1177,8 +1168,6 @@ namespace SoldaRa
 
             string[] nameparts = b.Name.Split(':');
             string tableName = nameparts[0];
-            string type = nameparts[1];
-            string type2 = nameparts[2];
 
             //note: le namespace doit être constant
             string comboboxName = tableName + ":ComboBox";
@@ -1258,7 +1247,7 @@ namespace SoldaRa
                 {
                     string caption = "Fail to start Service";
                     string message = "An error occurred while attempting to start service <" + mService.ServiceInfos.ServiceName + ">.\nDid you launch Configurator with administrative rights ?";
-                    DialogResult result = MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                 }
                 updateNotifyIcon();
             }
@@ -1270,7 +1259,7 @@ namespace SoldaRa
             {
                 string caption = "Fail to stop Service";
                 string message = "An error occurred while attempting to stop service <" + mService.ServiceInfos.ServiceName + ">.\nDid you launch Configurator with administrative rights ?";
-                DialogResult result = MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
             }
             updateNotifyIcon();
         }
@@ -1304,7 +1293,7 @@ namespace SoldaRa
             }
             string caption = "Service Status";
             string message = "Current status of service <" + mService.ServiceInfos.ServiceName + "> : " + strState;
-            DialogResult result = MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
         private void editToolStripMenuItem_Click(object sender, EventArgs e)
         {
@@ -1392,7 +1381,7 @@ namespace SoldaRa
                 " Help Dir Path: " + mService.ServiceInfos.HelpDir + "\n" +
                 " Log Dir Path: " + mService.ServiceInfos.LogDir;
 
-            DialogResult result = MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            MessageBox.Show(message, caption, MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
         private void buttonSave_Click(object sender, EventArgs e)
         {
